@@ -85,7 +85,7 @@ public partial class App : Application
         var target = launchFile
                   ?? (File.Exists(State.LastFilePath ?? "") ? State.LastFilePath : null);
         if (target != null)
-            win.OpenFile(target, autoSync: false);
+            win.OpenFile(target);
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public partial class AssetEntryWindow : Window
     private readonly ObservableCollection<AdditionRow> _additions = new();
     private bool _loading;
 
-    public AssetEntryWindow(ClientSession session, Asset? asset)
+    public AssetEntryWindow(ClientSession session, Asset? asset = null)
     {
         InitializeComponent();
         _session = session;
@@ -117,7 +117,7 @@ public partial class AssetEntryWindow : Window
             OpenWdvBox.Text = _asset.OpeningWdv?.ToString(CultureInfo.InvariantCulture) ?? "";
             OpenAccumBox.Text = _asset.OpeningAccumDep?.ToString(CultureInfo.InvariantCulture) ?? "";
             OpenAsOnDate.SelectedDate = _asset.OpeningAsOnDate;
-            if (_asset.Method == DepreciationMethod.WrittenDownValue) MethodWdv.IsChecked = true;
+            if (_asset.Method == DepreciationMethod.WDV) MethodWdv.IsChecked = true;
             else MethodSlm.IsChecked = true;
             RateBox.Text = _asset.DepRatePct?.ToString(CultureInfo.InvariantCulture) ?? "";
             LifeBox.Text = _asset.UsefulLifeYears?.ToString(CultureInfo.InvariantCulture) ?? "";
@@ -186,7 +186,7 @@ public partial class AssetEntryWindow : Window
         // even when the class default says WDV.
         if (_asset is null)
         {
-            MethodWdv.IsChecked = cls.DefaultMethod == DepreciationMethod.WrittenDownValue;
+            MethodWdv.IsChecked = cls.DefaultMethod == DepreciationMethod.WDV;
             if (cls.Kind == AssetNature.Intangible) MethodSlm.IsChecked = true;   // intangibles: SLM only
         }
         // The residual default fills only an empty or "0" box. A value the user typed, such as
@@ -290,7 +290,7 @@ public partial class AssetEntryWindow : Window
             a.LocationId = LocationBox.SelectedValue as int?;
             a.CustodianId = CustodianBox.SelectedValue as int?;
             a.Notes = Empty(NotesBox.Text);
-            a.Method = slm ? DepreciationMethod.StraightLine : DepreciationMethod.WrittenDownValue;
+            a.Method = slm ? DepreciationMethod.SLM : DepreciationMethod.WDV;
             a.DepRatePct = rate;
             a.UsefulLifeYears = years;
             a.OpeningWdv = ParseDec(OpenWdvBox.Text);

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows.Controls;
-using FAR.Core.Expense;
 
 namespace FAR.App
 {

@@ -407,7 +407,7 @@ public partial class FirmWindow : Window
                 continue;
 
             var win = new MainWindow();
-            App.ApplyEditionIcon(win, AppEdition.ClientDepreciation);
+            App.ApplyEditionIcon(win, AppEdition.Client);
             // The window is tracked and shown before OpenFile, and is closed and untracked again
             // when the file fails to open.
             win.Closed += (_, _) => _openClients.Remove(win);
@@ -483,7 +483,7 @@ public partial class FirmWindow : Window
         FarFile.Close(df);
         if (_folder != null) ScanAsync();
         var win = new MainWindow();
-        App.ApplyEditionIcon(win, AppEdition.ClientDepreciation);
+        App.ApplyEditionIcon(win, AppEdition.Client);
         win.Closed += (_, _) => _openClients.Remove(win);
         _openClients.Add(win);
         win.Show();

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        App.ApplyBrandTo(this);
+        App.ApplyBrandTo(this, App.Branding.PrimaryColor, App.Branding.AccentColor);
         AppTitleTxt.Text = Title = WelcomeTitle.Text = App.Branding.AppTitle;
         FirmTag.Text = $"by {App.Branding.FirmName}";
         SetRibbonEnabled(false);
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             string? lockErr = null;
             // Read-only opens skip the file lock, so several read-only windows and one writer can
             // coexist on a path.
-            if (!readOnly && !FarFileLock.TryAcquire(path, ref fileLock, ref lockErr))
+            if (!readOnly && !FarFileLock.TryAcquire(path, out fileLock, out lockErr))
             {
                 MessageBox.Show(this, lockErr, "File in use", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         if (replace && !Util.ConfirmReplaceFardb(this, dlg.FileName)) return;
         // The context returned by Create is closed straight away so OpenFile can reopen the path
         // and take its own lock and session.
-        FarFile.Close(FarFile.Create(dlg.FileName, name, replaceExisting: replace));
+        FarFile.Close(FarFile.Create(dlg.FileName, name, overwriteExisting: replace));
         OpenFile(dlg.FileName);
         // Runs after OpenFile so the settings window has a session; if the open failed,
         // Settings_Click returns at once.

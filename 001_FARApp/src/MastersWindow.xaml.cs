@@ -117,7 +117,7 @@ namespace FAR.App
             methodCombo.Items.Add("SLM"); methodCombo.Items.Add("WDV");
             // Any method other than StraightLine is shown as WDV (index 1). Index 0 means
             // StraightLine, matching the mapping in PersistEdits.
-            methodCombo.SelectedIndex = cls.DefaultMethod != DepreciationMethod.StraightLine ? 1 : 0;
+            methodCombo.SelectedIndex = cls.DefaultMethod != DepreciationMethod.SLM ? 1 : 0;
             AddField(grid, 1, "Method", methodCombo);
 
             var lifeBox = new TextBox { FontSize = 12, Text = cls.DefaultUsefulLifeYears?.ToString() ?? "" };
@@ -374,11 +374,11 @@ namespace FAR.App
                 cls.Kind = ui.KindCombo.SelectedIndex == 1 ? AssetNature.Intangible : AssetNature.Tangible;
                 // This follows the combo, and the combo is forced to SLM for intangibles by
                 // updateLifeRate, so an intangible class is always saved as straight-line.
-                cls.DefaultMethod = ui.MethodCombo.SelectedIndex == 0 ? DepreciationMethod.StraightLine : DepreciationMethod.WrittenDown;
+                cls.DefaultMethod = ui.MethodCombo.SelectedIndex == 0 ? DepreciationMethod.SLM : DepreciationMethod.WDV;
                 // Only the field that matches the method is kept and the other is nulled. A class
                 // therefore never carries both a life and a rate, even when the hidden box still
                 // holds text.
-                if (cls.DefaultMethod == DepreciationMethod.StraightLine)
+                if (cls.DefaultMethod == DepreciationMethod.SLM)
                 {
                     // Text that does not parse, such as "", "abc" or "5 yrs", becomes null here
                     // rather than raising an error. Whether a null life is allowed is left to

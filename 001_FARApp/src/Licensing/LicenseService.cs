@@ -13,9 +13,9 @@ public static class LicenseService
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>
-    /// Until Check runs, Status reports NotActivated, so callers never see null.
+    /// Until Check runs, Status reports Missing, so callers never see null.
     /// </summary>
-    public static LicenseStatus Status { get; private set; } = new(LicenseState.NotActivated, null, "Not checked yet.");
+    public static LicenseStatus Status { get; private set; } = new(LicenseState.Missing, null, "Not checked yet.");
 
     public static string DeviceId => DeviceFingerprint.DeviceId;
 

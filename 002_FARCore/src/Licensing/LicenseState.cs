@@ -8,6 +8,8 @@ public enum LicenseState
     Missing,       // no activation on this device yet
     Invalid,       // licence file tampered / belongs to another client
     Valid,
+    Trial,         // a trial licence, not yet expired
+    ExpiringSoon,  // valid, with 15 days or fewer left
     Grace,         // online check failed, within grace window
     Expired,
     ClockTampered  // system date moved backwards
