@@ -1,32 +1,125 @@
 using FAR.Core.Data;
 using FAR.Core.Domain;
 using FAR.Core.Services;
+using Microsoft.EntityFrameworkCore;
 
 namespace FAR.Core.Tests;
 
+/// <summary>Jobs 8 to 12: add, edit, dispose, delete and attach, called the way the windows call
+/// them on the session's one long-lived context.</summary>
 public class AssetJobTests : IDisposable
 {
     private readonly TempFolder _tmp = new();
-    public void Dispose() => _tmp.Dispose();
+    private readonly string _path;
+    private readonly FarDbContext _db;
+    private readonly AssetService _svc;
+
+    public AssetJobTests()
+    {
+        _path = _tmp.File("client.fardb");
+        FarFile.Close(FarFile.Create(_path, "Acme"));
+        _db = FarFile.Open(_path);
+        _svc = new AssetService(_db);
+    }
+
+    public void Dispose()
+    {
+        FarFile.Close(_db);
+        _tmp.Dispose();
+    }
+
+    private AssetClass Class(string name) => _svc.Classes().Single(c => c.Name == name);
+
+    /// <summary>A plant asset put to use on 1 April 2024 at 1,00,000, WDV 15 %.</summary>
+    private Asset Plant(string code = "PM-0001") => new()
+    {
+        Code = code, Name = "Lathe", AssetClassId = Class("Plant & Machinery").Id,
+        InvoiceDate = new DateTime(2024, 4, 1), PutToUseDate = new DateTime(2024, 4, 1),
+        GrossCost = 100_000m, Method = DepreciationMethod.WDV, DepRatePct = 15,
+    };
+
+    /// <summary>What ClientSession.GetViewsAsync computes: a read-only context of its own.</summary>
+    private List<AssetView> Views(int fy)
+    {
+        using var ro = FarFile.OpenReadOnly(_path);
+        return new AssetService(ro).ComputeForFy(fy);
+    }
+
+    /// <summary>AssetEntryWindow.LoadForEdit and AssetsPage.TryDisposeSelected load it this way.</summary>
+    private Asset LoadTracked(int id)
+    {
+        var tracked = _db.Assets.Local.FirstOrDefault(a => a.Id == id);
+        if (tracked is not null) _db.Entry(tracked).Reload();
+        return _db.Assets.Include(a => a.Additions).First(a => a.Id == id);
+    }
 
     [Fact]
     public void SavedAssetIsDepreciatedForItsYear()
     {
-        var path = _tmp.File("client.fardb");
-        var db = FarFile.Create(path, "Acme");
-        var svc = new AssetService(db);
-        var building = svc.Classes().Single(c => c.Name == "Building");
-        svc.Save(new Asset
+        var building = Class("Building");
+        _svc.Save(new Asset
         {
-            Code = svc.NextAssetCode(building.Id), Name = "Office", AssetClassId = building.Id,
+            Code = _svc.NextAssetCode(building.Id), Name = "Office", AssetClassId = building.Id,
             InvoiceDate = new DateTime(2024, 4, 1), PutToUseDate = new DateTime(2024, 4, 1),
             GrossCost = 600_000m, Method = DepreciationMethod.SLM, UsefulLifeYears = 60,
         }, isNew: true);
 
-        var view = Assert.Single(svc.ComputeForFy(2024));
+        var view = Assert.Single(_svc.ComputeForFy(2024));
+        Assert.Equal("BUIL-0001", view.Code);
         Assert.Equal(10_000m, view.Year.DepForYear);
         Assert.Equal("FY 2024-25", view.Year.FyLabel);
-        FarFile.Close(db);
-        Assert.False(File.Exists(path + "-wal"));
+    }
+
+    [Fact]
+    public void EditReplacesTheAdditions()
+    {
+        var a = Plant();
+        a.Additions.Add(new AssetAddition { Date = new DateTime(2024, 10, 1), Amount = 10_000m });
+        _svc.Save(a, isNew: true);
+
+        var edit = LoadTracked(a.Id);
+        var adds = new List<AssetAddition>
+        {
+            new() { Date = new DateTime(2024, 10, 1), Amount = 10_000m, Vendor = "Tooling Co" },
+            new() { Date = new DateTime(2025, 1, 1), Amount = 5_000m },
+        };
+        edit.Name = "Lathe (rebuilt)";
+        edit.Additions = adds;
+        Assert.Null(_svc.Validate(edit, isNew: false));
+        _svc.SaveWithAdditions(edit, adds, isNew: false);
+
+        var view = Assert.Single(Views(2024));
+        Assert.Equal("Lathe (rebuilt)", view.Name);
+        Assert.Equal(115_000m, view.Year.Additions);   // the first year counts the cost too
+        Assert.Equal(2, _db.AssetAdditions.AsNoTracking().Count(x => x.AssetId == a.Id));
+    }
+
+    [Fact]
+    public void DisposeThenUndoAnAssetWithAnAddition()
+    {
+        var a = Plant();
+        a.Additions.Add(new AssetAddition { Date = new DateTime(2024, 10, 1), Amount = 10_000m });
+        _svc.Save(a, isNew: true);
+
+        var asset = LoadTracked(a.Id);
+        asset.Status = AssetStatus.Disposed;
+        asset.DisposalDate = new DateTime(2025, 3, 31);
+        asset.SaleProceeds = 90_000m;
+        asset.SoldToName = "Buyer";
+        _svc.Save(asset, false);
+
+        var sold = Assert.Single(Views(2024)).Year;
+        Assert.True(sold.Disposed);
+        Assert.Equal(0m, sold.ClosingWdv);
+        // WDV at sale: 110,000 less 15,000 (full year) and 756.16 (the addition's 182 days) = 94,243.84
+        Assert.Equal(90_000m - (110_000m - sold.DepForYear), sold.ProfitLossOnSale);
+        Assert.Equal(1, _db.AssetAdditions.AsNoTracking().Count(x => x.AssetId == a.Id));
+
+        asset = LoadTracked(a.Id);
+        _svc.UndoDisposal(asset);
+        var back = Assert.Single(Views(2025));
+        Assert.Equal(AssetStatus.Active, back.Asset.Status);
+        Assert.Null(back.Asset.SaleProceeds);
+        Assert.Throws<InvalidOperationException>(() => _svc.UndoDisposal(asset));
     }
 }

@@ -290,16 +290,18 @@ public class AssetService
             try
             {
                 a.UpdatedUtc = DateTime.UtcNow;
-                if (isNew) _db.Assets.Add(a); else _db.Assets.Update(a);
-                // This first save is needed for new assets: it assigns a.Id, which the addition
-                // rows then point to. Both saves share one transaction, so a failure in either
-                // leaves nothing behind.
-                _db.SaveChanges();
+                // The old rows are marked for removal before the first save, so additions still
+                // tracked from an edit or dispose load are deleted rather than left severed.
                 if (!isNew)
                 {
                     var existing = _db.AssetAdditions.Where(x => x.AssetId == a.Id).ToList();
                     _db.AssetAdditions.RemoveRange(existing);
                 }
+                if (isNew) _db.Assets.Add(a); else _db.Assets.Update(a);
+                // This first save is needed for new assets: it assigns a.Id, which the addition
+                // rows then point to. Both saves share one transaction, so a failure in either
+                // leaves nothing behind.
+                _db.SaveChanges();
                 // Setting Id to 0 makes every addition insert as a new row, even ones that came
                 // back from the editor with their old keys. Their old rows were just removed, so
                 // the list fully replaces them.
