@@ -122,4 +122,88 @@ public class AssetJobTests : IDisposable
         Assert.Null(back.Asset.SaleProceeds);
         Assert.Throws<InvalidOperationException>(() => _svc.UndoDisposal(asset));
     }
+
+    [Fact]
+    public void CodesFollowTheClassAndNeverReuseANumberTakenByAnotherClass()
+    {
+        _svc.Save(Plant("PM-0001"), isNew: true);
+        var office = Class("Office Equipment");
+        var clash = Plant("PM-0002");
+        clash.AssetClassId = office.Id;
+        _svc.Save(clash, isNew: true);
+
+        Assert.Equal("PM-0003", _svc.NextAssetCode(Class("Plant & Machinery").Id));
+        Assert.Equal("OE-0001", _svc.NextAssetCode(office.Id));
+        Assert.Equal("FA-0001", _svc.NextAssetCode());
+        Assert.Equal("Asset code 'pm-0001' is already in use", _svc.Validate(Plant("pm-0001"), isNew: true));
+    }
+
+    public static TheoryData<string, Action<Asset>> Faults => new()
+    {
+        { "Asset code is required", a => a.Code = " " },
+        { "Gross cost must be positive", a => a.GrossCost = 0 },
+        { "Residual value cannot exceed gross cost plus additions", a => a.ResidualValue = 100_001m },
+        { "SLM requires useful life (years)", a => a.Method = DepreciationMethod.SLM },
+        { "WDV requires depreciation rate %", a => a.DepRatePct = null },
+        { "Depreciation rate must be between 0% and 100%", a => a.DepRatePct = 120 },
+        { "Disposal details require the asset status to be Disposed", a => a.SaleProceeds = 1m },
+        { "Disposal requires sale proceeds amount", a => { a.Status = AssetStatus.Disposed; a.DisposalDate = new DateTime(2025, 1, 1); } },
+        { "Disposal date cannot be before put-to-use date", a => { a.Status = AssetStatus.Disposed; a.DisposalDate = new DateTime(2024, 3, 1); } },
+        { "Capital addition cannot be dated before the put-to-use date", a => a.Additions.Add(new AssetAddition { Date = new DateTime(2024, 3, 1), Amount = 1m }) },
+        { "Mid-life opening date requires either Opening WDV or Accumulated Depreciation", a => a.OpeningAsOnDate = new DateTime(2024, 4, 1) },
+        { "Opening WDV must equal gross cost minus accumulated depreciation", a => { a.OpeningWdv = 60_000m; a.OpeningAccumDep = 30_000m; } },
+    };
+
+    [Theory, MemberData(nameof(Faults))]
+    public void SaveRefusesAnAssetThatBreaksARule(string message, Action<Asset> fault)
+    {
+        var a = Plant();
+        fault(a);
+        Assert.Equal(message, Assert.Throws<InvalidOperationException>(() => _svc.Save(a, isNew: true)).Message);
+        Assert.Empty(_db.Assets.AsNoTracking());
+    }
+
+    [Fact]
+    public void DeleteTakesAdditionsAndAttachmentsAlongAndIsAudited()
+    {
+        var a = Plant();
+        a.Additions.Add(new AssetAddition { Date = new DateTime(2024, 10, 1), Amount = 10_000m });
+        _svc.Save(a, isNew: true);
+        _svc.AddAttachment(a.Id, "invoice.pdf", "%PDF-1.7"u8.ToArray());
+
+        _svc.Delete(_db.Assets.Find(a.Id)!);
+
+        Assert.Empty(_db.Assets.AsNoTracking());
+        Assert.Empty(_db.AssetAdditions.AsNoTracking());
+        Assert.Empty(_db.AssetAttachments.AsNoTracking());
+        Assert.Equal(["AssetCreated", "AttachmentAdded", "AssetDeleted"],
+            _db.AuditLogs.AsNoTracking().OrderBy(l => l.Id).Select(l => l.Action));
+    }
+
+    [Fact]
+    public void PdfAttachmentsAreStoredListedAndRemoved()
+    {
+        var a = Plant();
+        _svc.Save(a, isNew: true);
+        var pdf = "%PDF-1.4 invoice"u8.ToArray();
+        _svc.AddAttachment(a.Id, "scans/invoice.pdf", pdf);
+
+        var meta = Assert.Single(_svc.AttachmentsFor(a.Id));
+        Assert.Equal(("invoice.pdf", (long)pdf.Length), (meta.FileName, meta.SizeBytes));
+        Assert.Equal(pdf, _svc.AttachmentData(meta.Id));
+        _svc.RemoveAttachment(meta.Id);
+        Assert.Empty(_svc.AttachmentsFor(a.Id));
+        Assert.Contains(_db.AuditLogs.AsNoTracking(), l => l.Action == "AttachmentRemoved" && l.Details == "invoice.pdf");
+    }
+
+    [Theory]
+    [InlineData(0, "File is empty.")]
+    [InlineData(25 * 1024 * 1024 + 1, "File exceeds the 25 MB attachment limit.")]
+    [InlineData(100, "Only PDF files can be attached.")]
+    public void AttachmentRulesRefuseEmptyOversizeAndNonPdfFiles(int size, string message)
+    {
+        var a = Plant();
+        _svc.Save(a, isNew: true);
+        Assert.Equal(message, Assert.Throws<InvalidOperationException>(() => _svc.AddAttachment(a.Id, "x.pdf", new byte[size])).Message);
+    }
 }
