@@ -111,7 +111,6 @@ public class AssetJobTests : IDisposable
         var sold = Assert.Single(Views(2024)).Year;
         Assert.True(sold.Disposed);
         Assert.Equal(0m, sold.ClosingWdv);
-        // WDV at sale: 110,000 less 15,000 (full year) and 756.16 (the addition's 182 days) = 94,243.84
         Assert.Equal(90_000m - (110_000m - sold.DepForYear), sold.ProfitLossOnSale);
         Assert.Equal(1, _db.AssetAdditions.AsNoTracking().Count(x => x.AssetId == a.Id));
 

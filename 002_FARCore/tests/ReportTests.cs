@@ -51,6 +51,20 @@ public class ReportTests(ReportClient c) : IClassFixture<ReportClient>
     private string Out(string name) => c.Tmp.File(name + ".xlsx");
 
     [Fact]
+    public void DashboardAndRegisterTotalsAddUpTheShownViews()
+    {
+        var svc = new AssetService(null!);
+        var t = svc.Totals(c.Views);
+        Assert.Equal((3, 700_000m), (t.Count, t.ClosingGross));   // a sale year's row still carries the gross it removes
+        Assert.Equal(c.Views.Sum(v => v.Year.ClosingWdv), t.ClosingWdv);
+        var intangible = svc.Totals(c.Views.Where(v => v.IsIntangible));
+        Assert.Equal((1, 30_000m, 60_000m), (intangible.Count, intangible.DepForYear, intangible.ClosingWdv));
+        using var ro = FarFile.OpenReadOnly(c.Path);
+        var rollUp = new AssetService(ro).ComputeTotalsForFy(ReportClient.Fy);
+        Assert.Equal((t.Count, t.DepForYear, t.ProfitLossOnSale), (rollUp.Count, rollUp.DepForYear, rollUp.ProfitLossOnSale));
+    }
+
+    [Fact]
     public void FarScheduleInLakhsEndsWithAGrandTotal()
     {
         var path = Out("far");
