@@ -115,8 +115,8 @@ namespace FAR.App
 
             var methodCombo = new ComboBox { FontSize = 12 };
             methodCombo.Items.Add("SLM"); methodCombo.Items.Add("WDV");
-            // Any method other than StraightLine is shown as WDV (index 1). Index 0 means
-            // StraightLine, matching the mapping in PersistEdits.
+            // Any method other than SLM is shown as WDV (index 1). Index 0 means
+            // SLM, matching the mapping in PersistEdits.
             methodCombo.SelectedIndex = cls.DefaultMethod != DepreciationMethod.SLM ? 1 : 0;
             AddField(grid, 1, "Method", methodCombo);
 
