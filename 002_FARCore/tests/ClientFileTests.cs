@@ -80,6 +80,31 @@ public class ClientFileTests : IDisposable
     }
 
     [Fact]
+    public void CloseKeepsTheWalWhenAReaderBlocksTheCheckpoint()
+    {
+        var path = _tmp.File("busy.fardb");
+        var db = FarFile.Create(path, "Acme");
+        long CountAssets(SqliteConnection conn)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM Assets;";
+            return (long)cmd.ExecuteScalar()!;
+        }
+        using var reader = new SqliteConnection($"Data Source={path};Pooling=False");
+        reader.Open();
+        using var snapshot = reader.BeginTransaction(deferred: true);
+        CountAssets(reader);
+
+        // The reader's snapshot predates this edit, so the checkpoint cannot fold it.
+        AddOffice(db);
+        FarFile.Close(db);
+
+        using var later = new SqliteConnection($"Data Source={path};Pooling=False");
+        later.Open();
+        Assert.Equal(1, CountAssets(later));
+    }
+
+    [Fact]
     public void FileFromANewerBuildIsNotOpened()
     {
         var path = _tmp.File("newer.fardb");

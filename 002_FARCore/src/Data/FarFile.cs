@@ -123,19 +123,21 @@ public static class FarFile
         // Fold the WAL into the main file BEFORE disposing. A bare connection Dispose does
         // NOT checkpoint SQLite WAL mode, so edits can otherwise sit in the -wal sidecar,
         // which FAR must never carry. Read-only opens never wrote, so they stay untouched.
+        // A checkpoint failure leaves the edits in the -wal file, so the sidecars are then kept
+        // for the next open to replay rather than deleted.
+        var folded = false;
         if (writable)
         {
-            // Any checkpoint failure is swallowed so that Close always disposes the context and
-            // still attempts the sidecar cleanup.
+            // Any checkpoint failure is swallowed so that Close always disposes the context.
             try
             {
                 var conn = (SqliteConnection)ctx.Database.GetDbConnection();
                 if (conn.State != System.Data.ConnectionState.Open) conn.Open();
                 using var cmd = conn.CreateCommand();
                 // TRUNCATE copies every WAL frame into the main file and resets the -wal file to
-                // zero length.
+                // zero length. Its first column is 1 when a reader blocked it from finishing.
                 cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
-                cmd.ExecuteNonQuery();
+                folded = Convert.ToInt32(cmd.ExecuteScalar()) == 0;
             }
             catch { }
         }
@@ -143,7 +145,7 @@ public static class FarFile
         ctx.Dispose();
 
         // After dispose the WAL file handle is fully released, so deleting the sidecars is safe.
-        if (writable) DeleteWalSidecars(path);
+        if (folded) DeleteWalSidecars(path);
     }
 
     private static void DeleteWalSidecars(string fardbPath)
