@@ -77,6 +77,18 @@ public class DepreciationTests
         Assert.Equal(9_526.03m, Dep(a, 2025));                      // only what is left
         var last = Year(a, 2026);
         Assert.Equal((0m, 5_000m, 95_000m), (last.DepForYear, last.ClosingWdv, last.ClosingAccumDep));
+
+        // Each block stops at the end of its own life; a later addition is then charged alone.
+        var b = Slm(new(2020, 4, 1), 100_000m, life: 5);
+        b.Additions.Add(new AssetAddition { Date = new(2022, 4, 1), Amount = 50_000m });
+        Assert.Equal((30_000m, 10_000m, 10_000m), (Dep(b, 2024), Dep(b, 2025), Dep(b, 2026)));
+
+        // Written off before an addition years later: nothing until then, and only the addition after.
+        var c = Slm(new(2015, 4, 1), 100_000m, life: 10);
+        c.OpeningAsOnDate = new(2024, 3, 31);
+        c.OpeningWdv = 10_000m;
+        c.Additions.Add(new AssetAddition { Date = new(2027, 4, 1), Amount = 50_000m });
+        Assert.Equal((10_000m, 0m, 0m, 5_000m), (Dep(c, 2024), Dep(c, 2025), Year(c, 2026).ClosingWdv, Dep(c, 2027)));
     }
 
     [Fact]

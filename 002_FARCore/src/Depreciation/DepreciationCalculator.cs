@@ -70,8 +70,9 @@ public static class DepreciationCalculator
             events.Add((a.PutToUseDate, a.GrossCost));
         foreach (var x in additions) events.Add((x.Date, x.Amount));
 
-        // Max accumulated dep = gross cost + all additions − residual (clamped to ≥ 0).
-        // Once accumDep reaches this ceiling the asset is fully depreciated and dep stops.
+        // Max accumulated dep = gross cost + all additions − residual (clamped to ≥ 0). Each year
+        // is held to the gross reached so far less residual, so a later addition lifts the
+        // ceiling only from its own year.
         decimal maxAccumDep = a.GrossCost + additions.Sum(x => x.Amount) - residual;
         if (maxAccumDep < 0m) maxAccumDep = 0m;
 
@@ -108,9 +109,9 @@ public static class DepreciationCalculator
             if (isSlm) dep = SlmDep(a, events, residual, usefulLife, ratePct, fyStart, fyEnd, depHorizon, daysInYear, seededMidLife, accumDep);
             else       dep = WdvDep(openWdvThisYear, events, ratePct, fy, fyStart, fyEnd, depHorizon, daysInYear, fyStartMonth);
 
-            // Cap at maxAccumDep (stops charging entirely once fully depreciated);
+            // Cap at the ceiling (stops charging entirely once fully depreciated);
             // also cap so closing WDV never goes negative during mid-year reductions.
-            decimal maxDepThisYear = maxAccumDep - accumDep;
+            decimal maxDepThisYear = Math.Min(maxAccumDep, openGross - residual) - accumDep;
             // Can go below zero if the seeded accumulated dep already exceeds the ceiling;
             // clamping stops the charge from going negative.
             if (maxDepThisYear < 0m) maxDepThisYear = 0m;
@@ -232,7 +233,9 @@ public static class DepreciationCalculator
                                   DateTime fyStart, DateTime fyEnd, DateTime depHorizon, int daysInYear,
                                   bool seededMidLife, decimal accumDep)
     {
-        decimal dep = 0m;
+        decimal dep = 0m, seeded = 0m, charged = 0m;
+        // A block is written off once it has been held for its life (100/rate years without one).
+        decimal lifeYears = life > 0 ? Convert.ToDecimal(life) : ratePct > 0 ? 100m / Convert.ToDecimal(ratePct) : 0m;
 
         if (seededMidLife)
         {
@@ -241,7 +244,7 @@ public static class DepreciationCalculator
             // The migrated block is held from the FY start, so it is charged for every day up to
             // the horizon.
             decimal factor = DayFactor(fyStart, fyStart, fyEnd, depHorizon, daysInYear);
-            dep += annual * factor;
+            seeded = annual * factor;
         }
 
         foreach (var e in events)
@@ -252,8 +255,15 @@ public static class DepreciationCalculator
                 ? AnnualSlm(a.GrossCost, residual, life, ratePct)
                 : AnnualSlm(e.Amount, 0m, life, ratePct);   // additions not reduced by residual
             decimal factor = DayFactor(e.Date, fyStart, fyEnd, depHorizon, daysInYear);
-            dep += annual * factor;
+            // Past its life a block charges nothing, so an older block leaves a later addition
+            // only its own charge.
+            decimal held = YearsHeldBefore(e.Date, fyStart);
+            charged += annual * Math.Min(held, lifeYears);
+            dep += annual * Math.Max(0m, Math.Min(factor, lifeYears - held));
         }
+        // The migrated block stops at what its basis has left once the additions' share of the
+        // accumulated dep is taken out.
+        dep += Math.Min(seeded, Math.Max(0m, a.GrossCost - residual - (accumDep - charged)));
         return dep;
     }
 
@@ -286,6 +296,16 @@ public static class DepreciationCalculator
         foreach (var e in events.Where(e => FinancialYear.StartYearOf(e.Date, fyStartMonth) == fyStartYear))
             dep += e.Amount * rate * DayFactor(e.Date, fyStart, fyEnd, depHorizon, daysInYear);
         return dep;
+    }
+
+    /// <summary>Years a block starting on <paramref name="start"/> was held before the FY starting
+    /// on <paramref name="fyStart"/>, each earlier FY counted by its <see cref="DayFactor"/>.</summary>
+    private static decimal YearsHeldBefore(DateTime start, DateTime fyStart)
+    {
+        decimal years = 0m;
+        for (var fy = new FinancialYear(fyStart.Year - 1, fyStart.Month); fy.End >= start; fy = new FinancialYear(fy.StartYear - 1, fy.StartMonth))
+            years += DayFactor(start, fy.Start, fy.End, fy.End, fy.Days);
+        return years;
     }
 
     /// <summary>Fraction of the FY a value block is held: from the later of its start date and the
