@@ -75,17 +75,24 @@ public class ImportTests : IDisposable
     [Fact]
     public void HeadersAreMappedByAliasLongestMatchFirst()
     {
-        var path = _tmp.File("client-sheet.xlsx");
-        using (var wb = new XLWorkbook())
+        Dictionary<string, int> Map(params string[] heads)
         {
-            var ws = wb.AddWorksheet("FAR");
-            string[] heads = ["Sr No", "Particulars", "Block", "Date of Purchase", "Put to use date", "Original Cost", "Dep %", "Method", "Vintage", "Qty"];
-            for (int i = 0; i < heads.Length; i++) ws.Cell(1, i + 1).Value = heads[i];
-            wb.SaveAs(path);
+            var path = _tmp.File("client-sheet.xlsx");
+            using (var wb = new XLWorkbook())
+            {
+                var ws = wb.AddWorksheet("FAR");
+                for (int i = 0; i < heads.Length; i++) ws.Cell(1, i + 1).Value = heads[i];
+                wb.SaveAs(path);
+            }
+            return _imp.DetectMapping(path);
         }
-        var map = _imp.DetectMapping(path);
+        var map = Map("Sr No", "Particulars", "Block", "Date of Purchase", "Put to use date", "Original Cost", "Dep %", "Method", "Vintage", "Qty");
         Assert.Equal((1, 2, 3, 4, 5, 6, 7, 8, 10),
             (map["Code"], map["Name"], map["Class"], map["PurchaseDate"], map["PutToUseDate"], map["GrossCost"], map["DepRatePct"], map["Method"], map["Quantity"]));
         Assert.DoesNotContain(9, map.Values);
+
+        // An exact header beats a longer alias found inside another one.
+        map = Map("Asset Class", "Name");
+        Assert.Equal((2, 1), (map["Name"], map["Class"]));
     }
 }

@@ -102,9 +102,11 @@ public class ExcelImporter
                     // "vintage" and "qty" almost any header with that run of letters.
                     if (h == alias || (alias.Length >= 4 && h.Contains(alias)))
                     {
-                        // Score is the alias length, so "gross cost" (10) beats "gross" (5) across
-                        // headers; an equal score keeps the earlier column.
-                        if (alias.Length > bestScore) { bestScore = alias.Length; bestCol = cell.Address.ColumnNumber; }
+                        // An exact match wins outright; otherwise the score is the alias length, so
+                        // "gross cost" (10) beats "gross" (5) across headers. An equal score keeps
+                        // the earlier column.
+                        int score = h == alias ? int.MaxValue : alias.Length;
+                        if (score > bestScore) { bestScore = score; bestCol = cell.Address.ColumnNumber; }
                         break;
                     }
                 }
