@@ -171,5 +171,6 @@ public class ReportTests(ReportClient c) : IClassFixture<ReportClient>
         Assert.Equal(["Monthly Postings", "Year-end & Events"], wb.Worksheets.Select(w => w.Name));
         var events = wb.Worksheet(2).RowsUsed().Where(r => r.RowNumber() > 4).ToList();
         Assert.Equal(events.Sum(r => r.Cell(5).IsEmpty() ? 0 : Num(r.Cell(5))), events.Sum(r => r.Cell(6).IsEmpty() ? 0 : Num(r.Cell(6))), 2);
+        Assert.Contains(events, r => !r.Cell(6).IsEmpty() && r.Cell(4).GetString() == "Bank / Clearing A/c" && r.Cell(4).Style.Alignment.Indent == 1);
     }
 }

@@ -360,13 +360,14 @@ public class AssetService
     {
         Action action = () =>
         {
-            // Additions are removed in the same SaveChanges as the asset. The audit row is written
-            // by a second save afterwards, using the id and code still held on the object.
+            // Additions and the audit row go in the same SaveChanges as the asset. A failed save
+            // clears the tracker so its removals are not replayed by a later save.
             var additions = _db.AssetAdditions.Where(x => x.AssetId == a.Id).ToList();
             _db.AssetAdditions.RemoveRange(additions);
             _db.Assets.Remove(a);
-            _db.SaveChanges();
-            Audit("AssetDeleted", nameof(Asset), a.Id.ToString(), a.Code);
+            WriteAudit("AssetDeleted", nameof(Asset), a.Id.ToString(), a.Code);
+            try { _db.SaveChanges(); }
+            catch { _db.ChangeTracker.Clear(); throw; }
         };
         if (lockObj != null) lock (lockObj) action(); else action();
     }

@@ -54,8 +54,10 @@ public static class JournalExporter
                 ws.Cell(row, 1).Value = e.Date;
                 ws.Cell(row, 2).Value = voNo;
                 ws.Cell(row, 3).Value = e.Kind;
-                // Credit lines are indented one level, as a visual only — grouping is by voucher number.
-                ws.Cell(row, 4).Value = (l.Credit != 0m ? "    " : "") + l.Ledger;
+                // Credit lines are indented one level by the cell style, so the ledger name stays
+                // exact for importers; grouping is by voucher number.
+                ws.Cell(row, 4).Value = l.Ledger;
+                if (l.Credit != 0m) ws.Cell(row, 4).Style.Alignment.Indent = 1;
                 if (l.Debit != 0m) ws.Cell(row, 5).Value = l.Debit;
                 if (l.Credit != 0m) ws.Cell(row, 6).Value = l.Credit;
                 // The narration goes only on a voucher's first line; the others are grouped by

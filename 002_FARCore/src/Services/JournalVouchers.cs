@@ -90,10 +90,10 @@ public static class JournalBuilder
         {
             // For example, an April start with i = 0 gives 1 May less one day, so 30 April.
             var lastDay = fy.Start.AddMonths(i + 1).AddDays(-1);
-            // The filter and the value both round to 2 places. A class whose month rounds to zero
-            // is left out, which is also how a month with nothing to post returns null.
+            // The filter and the value both round to 2 places, away from zero. A class whose month
+            // rounds to zero is left out, which is also how a month with nothing to post returns null.
             var entry = DepreciationVoucher(
-                asset.Where(kv => byId.ContainsKey(kv.Key) && Math.Round(kv.Value[i], 2) != 0m)
+                asset.Where(kv => byId.ContainsKey(kv.Key) && Math.Round(kv.Value[i], 2, MidpointRounding.AwayFromZero) != 0m)
                       .ToDictionary(kv => byId[kv.Key], kv => Math.Round(kv.Value[i], 2, MidpointRounding.AwayFromZero)),
                 lastDay, $"Depreciation / amortisation for {lastDay:MMM yyyy}");
             if (entry != null) plan.MonthEndDepreciation.Add(entry);
