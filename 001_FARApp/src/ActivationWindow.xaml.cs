@@ -58,7 +58,8 @@ public partial class ActivationWindow : Window
             if (status.Allows)
             {
                 // DialogResult true makes ShowDialog return true in EnsureLicensed, which lets
-                // startup continue.
+                // startup continue. The busy flag is cleared first, or Window_Closing would refuse.
+                SetBusy(false);
                 DialogResult = true;
                 Close();
                 return;

@@ -19,6 +19,9 @@ public partial class AssetEntryWindow : Window
     private readonly Asset? _asset;                       // null = new asset
     private readonly ObservableCollection<AdditionRow> _additions = new();
     private bool _loading;
+    /// <summary>Thousands separators with every stored decimal kept, so an amount shown and saved
+    /// back is unchanged.</summary>
+    private const string AmountFormat = "#,##0.############################";
 
     public AssetEntryWindow(ClientSession session, Asset? asset = null)
     {
@@ -106,7 +109,7 @@ public partial class AssetEntryWindow : Window
             InvoiceDate.SelectedDate = _asset.InvoiceDate;
             PutToUseDate.SelectedDate = _asset.PutToUseDate;
             QuantityBox.Text = _asset.Quantity.ToString("F2", CultureInfo.InvariantCulture);
-            CostBox.Text = _asset.GrossCost.ToString("N0", CultureInfo.InvariantCulture);
+            CostBox.Text = _asset.GrossCost.ToString(AmountFormat, CultureInfo.InvariantCulture);
             // A zero or negative cost shows "0" instead of computing a percentage from a zero
             // base. Otherwise the residual value is shown as a percent of gross cost.
             ResidualBox.Text = _asset.GrossCost <= 0 ? "0"
@@ -122,7 +125,7 @@ public partial class AssetEntryWindow : Window
             RateBox.Text = _asset.DepRatePct?.ToString(CultureInfo.InvariantCulture) ?? "";
             LifeBox.Text = _asset.UsefulLifeYears?.ToString(CultureInfo.InvariantCulture) ?? "";
             foreach (var a in _asset.Additions.OrderBy(x => x.Date))
-                _additions.Add(new AdditionRow { Date = a.Date, AmountText = a.Amount.ToString("N0", CultureInfo.InvariantCulture),
+                _additions.Add(new AdditionRow { Date = a.Date, AmountText = a.Amount.ToString(AmountFormat, CultureInfo.InvariantCulture),
                     Vendor = a.Vendor, InvoiceNo = a.InvoiceNo, Details = a.Description });
         }
         else
@@ -186,12 +189,12 @@ public partial class AssetEntryWindow : Window
         // even when the class default says WDV.
         if (_asset is null)
         {
-            MethodWdv.IsChecked = cls.DefaultMethod == DepreciationMethod.WDV;
+            (cls.DefaultMethod == DepreciationMethod.WDV ? MethodWdv : MethodSlm).IsChecked = true;
             if (cls.Kind == AssetNature.Intangible) MethodSlm.IsChecked = true;   // intangibles: SLM only
         }
         // The residual default fills only an empty or "0" box. A value the user typed, such as
-        // "5", stays when the class changes.
-        if (ResidualBox.Text is "0" or "")
+        // "5", stays when the class changes; an existing asset's saved "0" stays too.
+        if (ResidualBox.Text is "" || (!onlyIfBlank && ResidualBox.Text is "0"))
             if (cls.DefaultResidualPct is { } resPct)
                 ResidualBox.Text = resPct.ToString("0.##", CultureInfo.InvariantCulture);
         UpdateMethodLabels();
@@ -225,7 +228,7 @@ public partial class AssetEntryWindow : Window
     // ---------------------------------------------------------------- save
     private void Save_Click(object s, RoutedEventArgs e)
     {
-        if (_asset?.Status == AssetStatus.Disposed) return;
+        if (_asset?.Status == AssetStatus.Disposed || _session.ReadOnly) return;
         ErrTxt.Text = "";
         try
         {
@@ -257,7 +260,7 @@ public partial class AssetEntryWindow : Window
                 }
             }
             // Commas are stripped so "1,25,000" and "125,000" both parse under the invariant
-            // culture, matching the "N0" text LoadData writes.
+            // culture, matching the AmountFormat text LoadData writes.
             if (!decimal.TryParse(CostBox.Text.Replace(",", ""), NumberStyles.Any, CultureInfo.InvariantCulture, out var cost))
             { Err("Enter a valid gross cost."); return; }
             // Same rule as UpdateMethodLabels: intangibles always save as SLM. The field the other
@@ -331,6 +334,9 @@ public partial class AssetEntryWindow : Window
             DialogResult = true; Close();
         }
         catch (Exception ex) { Err(ex.Message); }
+        // An edit that did not save leaves no half-edited asset or additions tracked on the shared
+        // context, where a later save would write them.
+        finally { if (_asset is not null && DialogResult != true) lock (_session.CtxLock) _session.Ctx.ChangeTracker.Clear(); }
     }
 
     // ---------------------------------------------------------------- supporting documents (PDFs)

@@ -24,8 +24,8 @@ namespace FAR.App
         public void Init(ClientSession s)
         {
             _s = s;
-            s.Changed += Reload;
-            Loaded += (_, _) => { Reload(); };
+            // Subscribed while shown, so returning to the page follows session changes again.
+            Loaded += (_, _) => { s.Changed += Reload; Reload(); };
             Unloaded += (_, _) => { if (_s != null) _s.Changed -= Reload; };
         }
 
@@ -196,7 +196,8 @@ namespace FAR.App
             {
                 // Reloads the asset from the context by id rather than using the grid's
                 // projection, so the delete acts on the tracked entity.
-                var asset = _s.Ctx.Assets.Find(SelectedView.Asset.Id);
+                Asset? asset;
+                lock (_s.CtxLock) asset = _s.Ctx.Assets.Find(SelectedView.Asset.Id);
                 if (asset != null)
                 {
                     try

@@ -42,10 +42,10 @@ public class ClientSession
             foreach (var e in Ctx.ChangeTracker.Entries<FAR.Core.Domain.Asset>()
                                  .Where(x => x.State is EntityState.Deleted or EntityState.Modified).ToList())
             {
-                // A deleted entry goes back to Unchanged with its in-memory values; a modified one
-                // is reloaded from the database to drop the edits.
+                // A deleted entry goes back to Unchanged, and every entry is reloaded from the
+                // database to drop the edits.
                 if (e.State == EntityState.Deleted) e.State = EntityState.Unchanged;
-                else e.Reload();
+                e.Reload();
             }
     }
     /// <summary>Release the exclusive lock early (e.g. right before auditing, so recomputation can lock).</summary>
@@ -126,7 +126,15 @@ public class ClientSession
             return new AssetService(readOnlyCtx).ComputeForFy(fy);
         });
         _pendingLoad = load;
-        var views = await load;
+        List<AssetView> views;
+        try { views = await load; }
+        catch
+        {
+            // A failed read gives up its claim on the year, so the next call loads again rather
+            // than rethrowing this fault.
+            if (ReferenceEquals(_pendingLoad, load)) { _pendingLoad = null; _cacheFy = -1; }
+            throw;
+        }
 
         // If the cache was invalidated OR the session switched file/FY while we computed, this result is
         // stale (it reflects the previous data source) — recompute/return fresh instead of poisoning the

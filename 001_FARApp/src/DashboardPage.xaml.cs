@@ -39,10 +39,9 @@ public partial class DashboardPage : UserControl, IClientPage
     public void Init(ClientSession s)
     {
         _s = s;
-        s.Changed += Reload;           // follow edits made in Assets/Events pages
-        Loaded += (_, _) => Reload();  // Loaded = "user sees it now", not "wired in" (re-entry refreshes)
-        // The Loaded handler re-runs Init's work only partly: Changed is not re-subscribed there,
-        // so after navigating away and back only the Loaded reload fires.
+        // Loaded = "user sees it now", not "wired in": each entry follows edits made in
+        // Assets/Events pages again and refreshes.
+        Loaded += (_, _) => { s.Changed += Reload; Reload(); };
         Unloaded += (_, _) => { if (_s != null) _s.Changed -= Reload; }; // navigating away stops reacting
     }
 
@@ -57,6 +56,7 @@ public partial class DashboardPage : UserControl, IClientPage
         // FY's figures under the new header.
         Cards.Children.Clear();
         ClassGrid.ItemsSource = null;     // drop old data so old & new can't overlap while loading
+        LoadingTxt.Text = "Loading…";
         LoadingTxt.Visibility = Visibility.Visible;
         List<AssetView> views;
         try { views = await _s.GetViewsAsync(); }

@@ -53,6 +53,11 @@ public partial class MainWindow : Window
                 _session.PrepareClose();
                 _session.ReleaseFileLock();
                 FarFile.Close(_session.Ctx);
+                // Until the new file is open the window holds no file, so a failure below leaves
+                // the welcome screen rather than a session on the closed context.
+                _session = null;
+                SetRibbonEnabled(false);
+                Welcome.Visibility = Visibility.Visible;
             }
             FarFileLock? fileLock = null;
             string? lockErr = null;
@@ -60,6 +65,7 @@ public partial class MainWindow : Window
             // coexist on a path.
             if (!readOnly && !FarFileLock.TryAcquire(path, out fileLock, out lockErr))
             {
+                OpenFileRegistry.Unregister(this);
                 MessageBox.Show(this, lockErr, "File in use", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }

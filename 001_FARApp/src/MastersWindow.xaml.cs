@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using FAR.Core.Domain;
 using FAR.Core.Services;
+using Microsoft.EntityFrameworkCore;
 
 namespace FAR.App
 {
@@ -232,9 +233,10 @@ namespace FAR.App
             tb.LostFocus += (_, _) =>
             {
                 var n = tb.Text.Trim();
-                // This SaveChanges commits every pending change in the shared context, including
-                // other master edits not yet validated.
-                if (n.Length > 0 && n != sub.Name) { sub.Name = n; _session.Ctx.SaveChanges(); }
+                // Only this row is written, so other pending changes in the shared context wait for
+                // the validated close-time save.
+                if (n.Length > 0 && n != sub.Name)
+                { _session.Ctx.AssetSubClasses.Where(x => x.Id == sub.Id).ExecuteUpdate(u => u.SetProperty(x => x.Name, n)); sub.Name = n; }
                 else tb.Text = sub.Name;
             };
             row.Children.Add(tb);

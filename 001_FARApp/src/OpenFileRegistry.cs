@@ -30,11 +30,6 @@ internal static class OpenFileRegistry
     {
         lock (Gate)
         {
-            // A window re-claiming a different file (restore/switch) gives up its old claim first.
-            if (ByOwner.TryGetValue(owner, out var previous)
-                && !previous.Equals(path, StringComparison.OrdinalIgnoreCase))
-                ByPath.Remove(previous);
-
             // A window that is no longer loaded does not block, so a closed window that never
             // unregistered cannot lock its file.
             if (ByPath.TryGetValue(path, out var held) && !ReferenceEquals(held, owner) && held.IsLoaded)
@@ -44,6 +39,12 @@ internal static class OpenFileRegistry
                     + "Close that window first.";
                 return false;
             }
+
+            // A window re-claiming a different file (restore/switch) gives up its old claim once
+            // the new one is granted, so a refused switch keeps it.
+            if (ByOwner.TryGetValue(owner, out var previous)
+                && !previous.Equals(path, StringComparison.OrdinalIgnoreCase))
+                ByPath.Remove(previous);
 
             // Overwrites any stale owner for this path; that window's reverse entry is left behind
             // and cleared by its own Unregister.

@@ -47,9 +47,9 @@ public partial class ReportsPage : UserControl, IClientPage
     public void Init(ClientSession s)
     {
         _s = s;
-        // Unsubscribed on Unloaded; Loaded refreshes the text when the page is shown again.
-        s.Changed += UpdateIntro;
-        Loaded += (_, _) => UpdateIntro();
+        // Subscribed on Loaded and unsubscribed on Unloaded; Loaded also refreshes the text when
+        // the page is shown again.
+        Loaded += (_, _) => { s.Changed += UpdateIntro; UpdateIntro(); };
         // Init attaches new Loaded/Unloaded handlers each time it is called, so it should run once
         // per page instance.
         Unloaded += (_, _) => { if (_s != null) _s.Changed -= UpdateIntro; };
