@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
+using FAR.Core.Data;
 using FAR.Core.Services;
 
 namespace FAR.App;
@@ -66,7 +67,7 @@ public partial class App : Application
         // Only the first argument that ends in .fardb and exists on disk is taken, and only the
         // Client branch below uses it.
         var launchFile = e.Args.FirstOrDefault(a =>
-            a.EndsWith(".fardb", StringComparison.OrdinalIgnoreCase) && File.Exists(a));
+            a.EndsWith(FarFile.Extension, StringComparison.OrdinalIgnoreCase) && File.Exists(a));
 
         if (Branding.Edition == AppEdition.Firm)
         {

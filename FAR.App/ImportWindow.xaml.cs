@@ -23,7 +23,7 @@ internal static class ImportTemplateHelper
         var dlg = new SaveFileDialog
         {
             Filter = "Excel (*.xlsx)|*.xlsx",
-            FileName = "JustFAR_Import_Template.xlsx",
+            FileName = ExcelImportTemplate.FileName,
             Title = "Save import template",
         };
         // ShowDialog returns a nullable bool, so cancel and close both leave without writing

@@ -76,7 +76,7 @@ public static class ExcelImportTemplate
         ws.Cell(2, 18).Value = 40;
         ws.Range(2, 11, 2, 12).Style.DateFormat.Format = "dd-MMM-yyyy";
         // Lakh-style grouping affects display only; the stored value stays a plain number.
-        ws.Range(2, 14, 2, 15).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(2, 14, 2, 15).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
 
         ws.Columns().AdjustToContents();
         // The header row stays frozen in view because the mapping reads headers from row 1.

@@ -70,7 +70,7 @@ public static class FarExporter
         // firstDataRow comes from the tangible block, so these formats run down through the
         // intangible block and the grand total.
         ws.Range(firstDataRow, 5, totalRow, 6).Style.DateFormat.Format = "dd-MMM-yyyy";
-        ws.Range(firstDataRow, 10, totalRow, FarCols).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(firstDataRow, 10, totalRow, FarCols).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         ws.Columns().AdjustToContents();
         ws.SheetView.FreezeRows(4);
         ReportFormat.Finish(ws, unit, 4, intangible.Count == 0 ? 5 : 6);
@@ -397,7 +397,7 @@ public static class FarExporter
             r++;
         }
         ws.Range(6, 12, r, 13).Style.DateFormat.Format = "dd-MMM-yyyy";
-        ws.Range(6, 18, r, FarCols).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(6, 18, r, FarCols).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         ws.Columns().AdjustToContents();
         ws.SheetView.FreezeRows(5);
         ReportFormat.Finish(ws, unit, 3, headerRow: 5);
@@ -455,7 +455,7 @@ public static class FarExporter
             ws.Range(6, 5, r - 1, 5).Style.DateFormat.Format = "dd-MMM-yyyy";
             ws.Range(6, 10, r - 1, 10).Style.DateFormat.Format = "dd-MMM-yyyy";
         }
-        ws.Range(6, 12, r, 12).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(6, 12, r, 12).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         ws.Columns().AdjustToContents();
         ws.SheetView.FreezeRows(5);
         ReportFormat.Finish(ws, unit, 3, headerRow: 5);
@@ -500,7 +500,7 @@ public static class FarExporter
             r++;
         }
         if (r > 6) ws.Range(6, 5, r - 1, 5).Style.DateFormat.Format = "dd-MMM-yyyy";
-        ws.Range(6, 8, r - 1, 10).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(6, 8, r - 1, 10).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         ws.Columns().AdjustToContents();
         ws.SheetView.FreezeRows(5);
         ReportFormat.Finish(ws, unit, 3, headerRow: 5);
@@ -701,7 +701,7 @@ public static class FarExporter
 
         // Starts at row 6 in both layouts. The formats on header and heading rows have no effect
         // on their text.
-        ws.Range(6, 2, totalRow, headers.Length).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(6, 2, totalRow, headers.Length).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         ws.Columns().AdjustToContents();
         ws.SheetView.FreezeRows(5);
         // A section heading pushes the header down to row 6.
@@ -826,7 +826,7 @@ public static class FarExporter
             row++;
         }
 
-        ws.Range(firstMetricRow, 2, row - 1, headers.Length).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(firstMetricRow, 2, row - 1, headers.Length).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
 
         return row;
     }
@@ -914,7 +914,7 @@ public static class FarExporter
 
         WriteSch3TotalRow(ws, row, colCount: headers.Length, firstSumCol: 4, dataStartRow: dataStart);
         // The range includes the TOTAL row so its formulas take the same number format.
-        ws.Range(dataStart, 4, row, headers.Length).Style.NumberFormat.Format = "#,##,##0.00";
+        ws.Range(dataStart, 4, row, headers.Length).Style.NumberFormat.Format = ReportFormat.MoneyFormat;
         return row;
     }
 

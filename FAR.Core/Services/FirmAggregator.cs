@@ -29,7 +29,7 @@ public static class FirmAggregator
     public static List<ClientSummary> ScanFolder(string folder, int fyStartYear, bool recursive = true)
     {
         var opt = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-        var paths = Directory.EnumerateFiles(folder, "*.fardb", opt).ToList();
+        var paths = Directory.EnumerateFiles(folder, "*" + FarFile.Extension, opt).ToList();
         var bag = new ConcurrentBag<ClientSummary>();
 
         Parallel.ForEach(paths, path =>
