@@ -427,11 +427,11 @@ public static class FarFile
     {
         // The Ids are read back from the database, which is why Create saves the classes before
         // calling this.
-        foreach (var asset in ctx.AssetClasses.ToList())
+        foreach (var cls in ctx.AssetClasses.ToList())
         {
-            if (!DefaultSubClassesByClass.TryGetValue(asset.Name, out var labels)) continue;
+            if (!DefaultSubClassesByClass.TryGetValue(cls.Name, out var labels)) continue;
             foreach (var label in labels)
-                ctx.AssetSubClasses.Add(new AssetSubClass { AssetClassId = asset.Id, Name = label });
+                ctx.AssetSubClasses.Add(new AssetSubClass { AssetClassId = cls.Id, Name = label });
         }
     }
 
@@ -443,17 +443,17 @@ public static class FarFile
         // from the defaults.
         var withSub = ctx.AssetSubClasses.Select(s => s.AssetClassId).Distinct().AsEnumerable().ToHashSet();
         var changed = false;
-        foreach (var asset in ctx.AssetClasses.ToList())
+        foreach (var cls in ctx.AssetClasses.ToList())
         {
-            if (withSub.Contains(asset.Id)) continue;
+            if (withSub.Contains(cls.Id)) continue;
             // Only names found in the default map get labels. User-named classes are left with no
             // sub-classes.
-            if (!DefaultSubClassesByClass.TryGetValue(asset.Name, out var labels)) continue;
+            if (!DefaultSubClassesByClass.TryGetValue(cls.Name, out var labels)) continue;
             foreach (var label in labels)
             {
                 // These rows use the Ids of existing classes. Intangible classes added just before
                 // and not yet saved have Id 0, so they get their labels on a later open.
-                ctx.AssetSubClasses.Add(new AssetSubClass { AssetClassId = asset.Id, Name = label });
+                ctx.AssetSubClasses.Add(new AssetSubClass { AssetClassId = cls.Id, Name = label });
                 changed = true;
             }
         }

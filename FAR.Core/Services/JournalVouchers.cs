@@ -71,7 +71,7 @@ public static class JournalBuilder
                            " — using the class name. Set ledgers under Setup ▸ ERP Ledgers.");
 
         // --- Depreciation by class, booked on each month's last day ---------------------------------
-        var asset = new Dictionary<int, decimal[]>();
+        var monthsByClass = new Dictionary<int, decimal[]>();
         foreach (var a in assets)
         {
             // A null row or zero depreciation drops the asset before it creates a class bucket, so
@@ -81,7 +81,7 @@ public static class JournalBuilder
             var months = DepreciationCalculator.MonthlyDepForFy(a, a.Additions, fm, fyStartYear, row);
             // One 12-slot array per class id, indexed by month from the start of the FY, built up
             // unrounded across assets.
-            if (!asset.TryGetValue(a.AssetClassId, out var tot)) asset[a.AssetClassId] = tot = new decimal[12];
+            if (!monthsByClass.TryGetValue(a.AssetClassId, out var tot)) monthsByClass[a.AssetClassId] = tot = new decimal[12];
             // This assumes MonthlyDepForFy returns at least 12 values.
             for (int i = 0; i < 12; i++) tot[i] += months[i];
         }
@@ -93,14 +93,14 @@ public static class JournalBuilder
             // The filter and the value both round to 2 places, away from zero. A class whose month
             // rounds to zero is left out, which is also how a month with nothing to post returns null.
             var entry = DepreciationVoucher(
-                asset.Where(kv => byId.ContainsKey(kv.Key) && Math.Round(kv.Value[i], 2, MidpointRounding.AwayFromZero) != 0m)
+                monthsByClass.Where(kv => byId.ContainsKey(kv.Key) && Math.Round(kv.Value[i], 2, MidpointRounding.AwayFromZero) != 0m)
                       .ToDictionary(kv => byId[kv.Key], kv => Math.Round(kv.Value[i], 2, MidpointRounding.AwayFromZero)),
                 lastDay, $"Depreciation / amortisation for {lastDay:MMM yyyy}");
             if (entry != null) plan.MonthEndDepreciation.Add(entry);
         }
 
         // --- The year's depreciation, one voucher at year end (the same period totals) --------------
-        var yearly = asset
+        var yearly = monthsByClass
             .Where(kv => byId.ContainsKey(kv.Key))
             .ToDictionary(kv => byId[kv.Key], kv => Math.Round(kv.Value.Sum(), 2, MidpointRounding.AwayFromZero));
         plan.YearEndDepreciation = DepreciationVoucher(yearly, fy.End,

@@ -67,7 +67,7 @@ public static class ReportFormat
     {
         // This is the new display format. Cells are still found by the old MoneyFormat string, so
         // running Finish a second time would find nothing to rescale.
-        var decimals = Decimals(unit) == 0 ? "#,##,##0" : MoneyFormat;
+        var format = Decimals(unit) == 0 ? "#,##,##0" : MoneyFormat;
         var used = ws.RangeUsed();
         if (used != null)
             foreach (var c in used.CellsUsed(c => c.Style.NumberFormat.Format == MoneyFormat))
@@ -75,7 +75,7 @@ public static class ReportFormat
                 // Formulas keep their own value, so any that point at rescaled cells follow them.
                 if (!c.HasFormula && c.Value.IsNumber)
                     c.Value = Scale((decimal)c.Value.GetNumber(), unit);
-                c.Style.NumberFormat.Format = decimals;
+                c.Style.NumberFormat.Format = format;
             }
 
         var cap = ws.Cell(captionRow, 1);
