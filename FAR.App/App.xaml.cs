@@ -14,11 +14,11 @@ public partial class App : Application
     /// Build-specific edition lockdown: any edition other than
     /// <see cref="AppEdition.Firm"/> is forced to Client.
     /// </summary>
-    static void ApplyBuildEdition(FAR.Core.Services.BrandingConfig cfg)
+    static void ApplyBuildEdition(BrandingConfig cfg)
     {
         // Any edition other than Firm, including an unrecognised value, becomes Client.
-        if (cfg.Edition != FAR.Core.Services.AppEdition.Firm)
-            cfg.Edition = FAR.Core.Services.AppEdition.Client;
+        if (cfg.Edition != AppEdition.Firm)
+            cfg.Edition = AppEdition.Client;
     }
 
     protected override void OnStartup(StartupEventArgs e)
@@ -188,7 +188,7 @@ public partial class App : Application
             MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
-    public static FAR.Core.Services.BrandingConfig Branding { get; private set; } = new();
+    public static BrandingConfig Branding { get; private set; } = new();
     public static AppState State { get; private set; } = new();
 }
 

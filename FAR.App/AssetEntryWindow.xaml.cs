@@ -349,7 +349,7 @@ public partial class AssetEntryWindow : Window
         RemoveAttachmentBtn.IsEnabled = _asset is not null && !_session.ReadOnly;
         AttachmentsNote.Visibility = _asset is null ? Visibility.Visible : Visibility.Collapsed;
         if (_asset is null) { AttachmentsList.ItemsSource = null; return; }
-        List<FAR.Core.Services.AssetAttachmentMeta> atts;
+        List<AssetAttachmentMeta> atts;
         lock (_session.CtxLock) atts = _session.Svc.AttachmentsFor(_asset.Id);
         AttachmentsList.ItemsSource = atts.Select(m => new AttachmentRow(m)).ToList();
     }

@@ -479,8 +479,7 @@ public partial class FirmWindow : Window
             return;
         // The file is created and closed before MainWindow reopens it, so the rescan sees it on
         // disk.
-        var df = FarFile.Create(d.FileName, name, exists);
-        FarFile.Close(df);
+        FarFile.Close(FarFile.Create(d.FileName, name, exists));
         if (_folder != null) ScanAsync();
         var win = new MainWindow();
         App.ApplyEditionIcon(win, AppEdition.Client);

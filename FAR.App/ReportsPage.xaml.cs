@@ -102,9 +102,9 @@ public partial class ReportsPage : UserControl, IClientPage
             var views = await _s.GetViewsAsync();
             // Profile is read on the UI thread before Task.Run, unlike the other exports, which
             // read it inside the background lambda.
-            string? name = _s.Svc.Profile().Name;
+            string name = _s.Svc.Profile().Name;
             _shell.Status("Exporting…");
-            await Task.Run(() => FarExporter.ExportFar(path, name!, _s.FyStartYear,
+            await Task.Run(() => FarExporter.ExportFar(path, name, _s.FyStartYear,
                 _s.Svc.FyStartMonth(), views, _s.Svc.Totals(views), unit));
             Done(path);
         }

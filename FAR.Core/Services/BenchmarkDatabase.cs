@@ -38,7 +38,7 @@ public static class BenchmarkDatabase
             var put = today.AddDays(-rng.Next(365, 5475));                       // 1-15 years old
             // Whole part is 5,000 to 4,999,999 plus a fraction below 1, e.g. 12000 + 0.4567 rounds
             // to 12000.46.
-            var gross = Math.Round((decimal)rng.Next(5000, 5_000_000) + (decimal)rng.NextDouble(), 2);
+            var gross = Math.Round(rng.Next(5000, 5_000_000) + (decimal)rng.NextDouble(), 2);
             // Residual is a percentage of gross: 10% of 12000.46 gives 1200.05; a class with no
             // default percentage gets zero residual.
             var residual = Math.Round(gross * (decimal)((cls.DefaultResidualPct ?? 0) / 100.0), 2);

@@ -235,7 +235,7 @@ public class ExcelImporter
         // Unparseable or missing money reads as 0, so a bad gross cost fails the positive check
         // below.
         decimal Money(string f) => TryMoney(Text(f), out var v) ? v : 0m;
-        double? Num(string f) => double.TryParse(Clean(Text(f)), out var v) ? v : (double?)null;
+        double? Num(string f) => double.TryParse(Clean(Text(f)), out var v) ? v : null;
 
         // A genuine Excel date is taken as is; text is parsed in the current culture.
         // Returns null when unmapped or unparseable.
@@ -348,7 +348,7 @@ public class ExcelImporter
 
     private static string Clean(string s) =>
         s.Replace(",", "").Replace("%", "").Replace("₹", "").Replace("Rs", "",
-         System.StringComparison.OrdinalIgnoreCase).Trim();
+         StringComparison.OrdinalIgnoreCase).Trim();
 
     private static bool TryMoney(string s, out decimal v)
         => decimal.TryParse(Clean(s), out v);

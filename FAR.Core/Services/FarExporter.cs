@@ -816,7 +816,7 @@ public static class FarExporter
             int col = 2;
             foreach (var line in rows)
             {
-                ws.Cell(row, col++).Value = Sch3VertMetricSelectors[i].Invoke(line);
+                ws.Cell(row, col++).Value = Sch3VertMetricSelectors[i](line);
             }
 
             // With no classes, the range would run from column 2 back to the Particulars column,
