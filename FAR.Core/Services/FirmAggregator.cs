@@ -12,8 +12,8 @@ public class ClientSummary
     public string FilePath { get; set; } = "";
     public string FileName => Path.GetFileName(FilePath);
     public string ClientName { get; set; } = "";
-    public string Pan { get; set; }
-    public string FyLabel { get; set; }      // the chosen FY, with that file's own FY start month
+    public string? Pan { get; set; }
+    public string? FyLabel { get; set; }     // the chosen FY, with that file's own FY start month
     public int AssetCount { get; set; }
     public decimal ClosingGross { get; set; }
     public decimal DepForYear { get; set; }
