@@ -10,12 +10,12 @@ using Microsoft.Win32;
 
 namespace FAR.App;
 
+/// <summary>
+/// Shows the financial year's journal plan split into month-end and year-end/event tabs, and
+/// exports it to a workbook.
+/// </summary>
 public partial class JournalWindow : Window
 {
-    /// <summary>
-    /// Shows the financial year's journal plan split into month-end and year-end/event tabs, and
-    /// exports it to a workbook.
-    /// </summary>
     private readonly ClientSession _s;
     private JournalPlan? _plan;
 
